@@ -25,7 +25,11 @@ public sealed class Listener : IDisposable
                 catch (Exception) { return; }
                 using var body = new MemoryStream();
                 await context.Request.InputStream.CopyToAsync(body);
-                var (status, type, bytes) = handler(context.Request.Url!.PathAndQuery, context.Request.ContentType ?? "", body.ToArray());
+                // A handler that throws answers 500 rather than leaving the client waiting.
+                (int, string, byte[]) reply;
+                try { reply = handler(context.Request.Url!.PathAndQuery, context.Request.ContentType ?? "", body.ToArray()); }
+                catch (Exception) { reply = (500, "text/plain", []); }
+                var (status, type, bytes) = reply;
                 context.Response.StatusCode = status;
                 context.Response.ContentType = type;
                 context.Response.ContentLength64 = bytes.Length;
