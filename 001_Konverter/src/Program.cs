@@ -82,6 +82,11 @@ public static class Program
             Machines();
             return 1;
         }
+        if (!File.Exists(setFile))
+        {
+            Console.WriteLine($"Нет файла набора «{setFile}».");
+            return 1;
+        }
         var post = settings.Options.OwnPost && model.OwnPostprocessor is { } own ? own : model.Postprocessor;
         var license = License(settings);
         var start = await license.StartAsync();
