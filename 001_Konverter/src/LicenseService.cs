@@ -396,12 +396,12 @@ public sealed class LicenseService
     }
 
     private const long MaxReplyBytes = 1024 * 1024;
-    private static string Str(JsonElement r, string name) => r.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+    internal static string Str(JsonElement r, string name) => r.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
     /// <summary>
     /// Missing, non-numeric or out-of-range values read as 0.
     /// </summary>
-    private static long Num(JsonElement r, string name) =>
+    internal static long Num(JsonElement r, string name) =>
         r.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n) ? n : 0;
 
     private static long NowUnix() => DateTimeOffset.UtcNow.ToUnixTimeSeconds();

@@ -95,13 +95,14 @@ public static class Program
 
         var client = new ConvertClient(settings.Server);
         var dir = Path.GetDirectoryName(Path.GetFullPath(setFile))!;
-        var set = await client.ConvertAsync(post, model.Id, dir, setFile, settings.Options, settings.Tools, null, license.Proof);
+        Task<RemoteSet> Send() => client.ConvertAsync(post, model.Id, dir, setFile, settings.Options, settings.Tools, null, license.Proof);
+        var set = await Send();
         // No proof is a stop, not a wait: the user has to sign in first.
         while (set.Retry && set.Error != "license")
         {
             Console.WriteLine(set.Message);
             await Task.Delay(TimeSpan.FromSeconds(30));
-            set = await client.ConvertAsync(post, model.Id, dir, setFile, settings.Options, settings.Tools, null, license.Proof);
+            set = await Send();
         }
         if (set.Error != "")
         {

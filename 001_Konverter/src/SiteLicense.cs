@@ -31,11 +31,11 @@ public static class SiteLicense
             var r = doc.RootElement;
             return new LicenseInfo
             {
-                Program = Str(r, "program"),
-                Device = Str(r, "device"),
-                Email = Str(r, "email"),
-                Until = Num(r, "until"),
-                CheckBy = Num(r, "check_by"),
+                Program = LicenseService.Str(r, "program"),
+                Device = LicenseService.Str(r, "device"),
+                Email = LicenseService.Str(r, "email"),
+                Until = LicenseService.Num(r, "until"),
+                CheckBy = LicenseService.Num(r, "check_by"),
             };
         }
         catch (Exception)
@@ -43,10 +43,4 @@ public static class SiteLicense
             return null;
         }
     }
-
-    private static string Str(JsonElement r, string name) =>
-        r.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
-
-    private static long Num(JsonElement r, string name) =>
-        r.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n) ? n : 0;
 }
