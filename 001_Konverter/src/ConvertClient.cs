@@ -113,7 +113,8 @@ public sealed class ConvertClient
             await reply.Content.LoadIntoBufferAsync(MaxReplyBytes, ct);
             return Read(await reply.Content.ReadAsByteArrayAsync(ct), sources, zipped);
         }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException
+        // A JSON body that doesn't read is no well-formed problem either, so it counts as offline too.
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException or JsonException
                                   && !ct.IsCancellationRequested)
         {
             return Offline(sources);

@@ -40,9 +40,9 @@ public static class Program
                 _ => Usage(),
             };
         }
-        catch (Exception e) when (e is JsonException or ArgumentException)
+        catch (Exception e) when (e is JsonException or ArgumentException or UriFormatException)
         {
-            // A settings.json that doesn't read, or an address in it that the classes refuse.
+            // A settings.json that doesn't read, an address in it that isn't one, or one that the classes refuse.
             Console.WriteLine("Настройки не подходят: " + e.Message);
             return 1;
         }

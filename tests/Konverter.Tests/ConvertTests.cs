@@ -105,6 +105,7 @@ public class ConvertTests
             ("not a zip", 200, "application/zip", [1, 2, 3], "failed"),
             ("problem", 400, "application/json", """{"Error":"busy","Message":"Очередь"}"""u8.ToArray(), "busy"),
             ("not json or zip", 200, "text/html", "<html>"u8.ToArray(), "offline"),
+            ("broken json", 502, "application/json", "<html>"u8.ToArray(), "offline"),
             ("failed status", 500, "application/zip", Zip(new()), "offline"),
         };
         var answer = cases[0];
