@@ -1,4 +1,4 @@
-/* Stand-in for Windows data protection on Linux, built by 001_Konverter/Konverter.csproj
+/* Stand-in for Windows data protection on Linux, built by Konverter/Konverter.csproj
    into crypt32.dll.so and kernel32.dll.so. Protect and unprotect copy the bytes into a new
    buffer (no encryption); LocalFree frees that buffer. */
 #include <stdlib.h>

@@ -9,7 +9,7 @@ CONF=${XDG_CONFIG_HOME:-$HOME/.config}/Konverter
 FEED=${FEED:-$CONF/feed}
 URL=http://127.0.0.1:$PORT/
 
-dotnet build 001_Konverter/Konverter.csproj -c Release -v q -nologo
+dotnet build Konverter/Konverter.csproj -c Release -v q -nologo
 dotnet build stubs/Server/Server.csproj -c Release -v q -nologo
 mkdir -p "$CONF" "$FEED"
 [ -f "$CONF/stubs.pid" ] && kill "$(cat "$CONF/stubs.pid")" 2>/dev/null || true
@@ -23,4 +23,4 @@ cat >"$CONF/settings.json" <<JSON
 { "Site": "$URL", "Server": "$URL", "Feed": "${URL}feed/latest.json" }
 JSON
 echo "Stand-ins on $URL (feed folder $FEED); settings in $CONF/settings.json"
-echo "Program: $PWD/001_Konverter/bin/Release/net10.0/Konverter"
+echo "Program: $PWD/Konverter/bin/Release/net10.0/Konverter"
