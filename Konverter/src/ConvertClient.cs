@@ -89,7 +89,7 @@ public sealed class ConvertClient
         form.Add(new ByteArrayContent(body), "files", "set.zip");
         try
         {
-            using var reply = await _http.PostAsync(Server + "convert", form, ct);
+            using var reply = await _http.PostAsync(Server + ConvertProtocol.ConvertPath, form, ct);
             var type = reply.Content.Headers.ContentType?.MediaType ?? "";
             // An advertised length over 512 MiB is treated as no connection, before any body is
             // read.
@@ -148,7 +148,7 @@ public sealed class ConvertClient
                 reply = JsonSerializer.Deserialize<ConvertReply>(stream, ConvertProtocol.Json);
             // The archive must hold exactly reply.json plus one entry per listed file, so extra or
             // missing entries are rejected.
-            if (reply is not { Version: 1 } || archive.Entries.Count != reply.Files.Count + 1)
+            if (reply is not { Version: ConvertProtocol.Version } || archive.Entries.Count != reply.Files.Count + 1)
                 return bad;
             var contentByHash = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
             foreach (var entry in reply.Files)
