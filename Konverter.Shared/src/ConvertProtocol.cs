@@ -64,7 +64,7 @@ public static class ConvertProtocol
         && path.Split('/').All(f => f is not "" and not "." and not ".."
             && f.Trim() == f && !f.EndsWith('.')
             && !f.Any(c => char.IsControl(c) || "<>:\"|?*".Contains(c)))
-        && extensions.Contains(System.IO.Path.GetExtension(path.Split('/')[^1]), System.StringComparer.OrdinalIgnoreCase);
+        && extensions.Contains(Path.GetExtension(path.Split('/')[^1]), StringComparer.OrdinalIgnoreCase);
 }
 
 /// <summary>

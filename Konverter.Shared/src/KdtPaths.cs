@@ -13,7 +13,7 @@ public static class KdtPaths
     public static readonly EnumerationOptions AnyCase = new() { MatchCasing = MatchCasing.CaseInsensitive };
 
     private static readonly char[] Invalid =
-        [.. "<>:\"/\\|?*", .. System.Linq.Enumerable.Range(0, 32).Select(c => (char)c)];
+        [.. "<>:\"/\\|?*", .. Enumerable.Range(0, 32).Select(c => (char)c)];
 
     public static bool IsSafeName(string? name, string extension)
     {

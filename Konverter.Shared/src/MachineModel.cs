@@ -27,7 +27,7 @@ public sealed record MachineModel(string Id, string Maker, string Model, string 
     /// as does an empty OwnPost.
     /// </summary>
     public PostInfo? OwnPostprocessor =>
-        OwnPost != "" ? PostCatalog.Own.FirstOrDefault(m => m.Id == OwnPost) : null;
+        OwnPost != "" ? PostCatalog.Own.FirstOrDefault(p => p.Id == OwnPost) : null;
 }
 
 /// <summary>

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace Konverter;
 
 /// <summary>
-/// Options of the конвертация with their captions and descriptions.
+/// Options of the conversion with their captions and descriptions.
 /// An option is <see cref="NeedsCutter">cutter-dependent</see> when it needs a cutter diameter.
 /// </summary>
 public sealed record OptionInfo(string Id, string Title, string Hint, bool DefaultOn,

@@ -136,7 +136,7 @@ public sealed class Updater
                 || ((uri.Scheme != Uri.UriSchemeHttps && !uri.IsLoopback) || sha.Length != 64))
                 return null;
             // size обязателен и не больше 1 ГБ: битый манифест не заставит качать что угодно.
-            var size = man.RootElement.TryGetProperty("size", out var ss) && ss.TryGetInt64(out var n) ? n : 0;
+            var size = m.TryGetProperty("size", out var ss) && ss.TryGetInt64(out var n) ? n : 0;
             // The limit is 1L << 30 = 1 073 741 824 bytes. A missing, non-integer or zero size
             // becomes 0 and is rejected, so every UpdateInfo built here has a positive Size.
             if (size <= 0 || size > (1L << 30)) return null;
