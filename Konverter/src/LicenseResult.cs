@@ -1,6 +1,6 @@
-using System.Net.Http;
-
 namespace Konverter;
+
+public enum LicenseOutcome { Ok, Denied, Offline }
 
 /// <summary>Server's answer about a stored key.</summary>
 public sealed class LicenseResult

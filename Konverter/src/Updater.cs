@@ -464,5 +464,3 @@ public sealed class Updater
     private static string Str(JsonElement r, string name)
         => r.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 }
-
-public enum LicenseOutcome { Ok, Denied, Offline }
