@@ -27,7 +27,7 @@ app.MapPost("/index.php", (HttpRequest req) =>
         _ => Results.NotFound(),
     });
 
-app.MapPost("/convert", async (HttpRequest req) =>
+app.MapPost("/" + ConvertProtocol.ConvertPath, async (HttpRequest req) =>
 {
     var form = await req.ReadFormAsync();
     if (form["license"].ToString() == "" || form["sig"].ToString() == "")
